@@ -1,0 +1,73 @@
+using SeltaVan.util.logging;
+using System;
+using System.IO;
+using System.IO.Compression;
+
+namespace SeltaVan
+{
+    internal class LogExport
+    {
+        private readonly string logDirectory;
+        private readonly string logFile;
+
+        public LogExport(string logDirectory, string logFile)
+        {
+            this.logDirectory = logDirectory;
+            this.logFile = logFile;
+        }
+
+        public string LogFile
+        {
+            get
+            {
+                return logFile;
+            }
+        }
+
+        public void Update()
+        {
+            // The archive path is the logFile field, opened in update mode so an existing archive
+            // keeps its entries; a new or empty file becomes an empty archive.
+            using (FileStream logStream = new FileStream(logFile, FileMode.OpenOrCreate))
+            using (ZipArchive logArchive = new ZipArchive(logStream, ZipArchiveMode.Update))
+            {
+                // This loop variable hides the logFile field, so inside the loop logFile is each
+                // file in the directory, not the archive.
+                foreach (string logFile in Directory.GetFiles(logDirectory))
+                {
+                    try
+                    {
+                        string fileName = Path.GetFileName(logFile);
+
+                        // Is the file the app log?
+                        if (fileName.Equals(LoggerConstants.APP_LOG_FILE_NAME))
+                        {
+                            // Assume that the app log is already in use and copy it through a shared stream
+                            ZipArchiveEntry entry = logArchive.CreateEntry(fileName);
+
+                            // FileShare.ReadWrite allows other processes to keep the file open
+                            using (FileStream existingFileStream = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                            using (Stream destination = entry.Open())
+                            {
+                                // The copy runs only while the app log is open by the logger too,
+                                // so the entry holds what had been written up to this moment.
+                                existingFileStream.CopyTo(destination);
+                            }
+                            continue;
+                        }
+
+                        // Fall through to default which should work for any file that's not
+                        // already in use.
+                        logArchive.CreateEntryFromFile(logFile, fileName);
+                    }
+                    catch (Exception ex)
+                    {
+                        // A file that fails is logged and skipped, so one locked or vanished file
+                        // does not stop the export.
+                        Logger.Instance.LogWarn("LogExport", ex.Message);
+                    }
+                }
+            }
+        }
+    }
+}
