@@ -75,7 +75,8 @@ namespace SeltaVan
         CONFIGURING_DEVICE_VPN = 18,
         QUERYING_DEVICE_VPN = 19,
         LINKING_DEVICE_VPN = 20,
-        DISABLING_DEVICE_VPN = 21
+        DISABLING_DEVICE_VPN = 21,
+        FAILED = 22
     }
 
     /// <summary>
@@ -103,7 +104,8 @@ namespace SeltaVan
         Install = 5,
         SetLogLevel = 6,
         ClearLogs = 7,
-        ExportLogs = 8
+        ExportLogs = 8,
+        UI = 9
     }
 
     /// <summary>
@@ -135,6 +137,18 @@ namespace SeltaVan
         public int cPropSheetPages;
         public nint rgPropSheetPages;
         public int nStartPage;
+    }
+
+    public enum EvaluationRequestType
+    {
+        EPC,
+        RECURRING_EPC
+    }
+
+    public enum UserPrivilege
+    {
+        Administrator,
+        Standard
     }
 
     enum ClientType

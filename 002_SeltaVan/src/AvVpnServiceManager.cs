@@ -1,5 +1,6 @@
 using CredentialManagement;
 using Newtonsoft.Json;
+using SeltaVan.Model;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;

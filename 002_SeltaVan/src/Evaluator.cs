@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using SeltaVan.Model;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,5 @@
 using Newtonsoft.Json;
+using SeltaVan.Model;
 using System;
 using System.Collections.Generic;
 using System.Text;

@@ -705,7 +705,7 @@ namespace SeltaVan
                 {
                     if (subKey != null)
                     {
-                        FileInfo file = new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "SMAConnectAgent.exe"));
+                        FileInfo file = new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, GetAssemblyName() + ".exe"));
                         subKey.SetValue("", GetAppTitle());
                         subKey.SetValue("URL Protocol", "");
 

@@ -216,4 +216,40 @@ namespace SeltaVan
         return attribute?.Description ?? enumValue.ToString();
       }
     }
+
+  public static class AvVpnServiceStatusExtensions
+  {
+    /// <summary>
+    /// The status as the user reads it.
+    /// </summary>
+    public static string ToFriendlyString(this AvVpnServiceStatus status)
+    {
+      switch (status)
+      {
+        case AvVpnServiceStatus.CONNECTING: return Strings.avStatusConnecting;
+        case AvVpnServiceStatus.CONNECTED: return Strings.avStatusConnected;
+        case AvVpnServiceStatus.DISCONNECTING: return Strings.avStatusDisconnecting;
+        case AvVpnServiceStatus.DISCONNECTED: return Strings.avStatusDisconnected;
+        case AvVpnServiceStatus.CONTACTING: return Strings.avStatusContacting;
+        case AvVpnServiceStatus.NEGOTIATING: return Strings.avStatusNegotiating;
+        case AvVpnServiceStatus.IDENTIFYING: return Strings.avStatusIdentifying;
+        case AvVpnServiceStatus.RESUMING: return Strings.avStatusResuming;
+        case AvVpnServiceStatus.DETECTING: return Strings.avStatusDetecting;
+        case AvVpnServiceStatus.RECONNECTING: return Strings.avStatusReconnecting;
+        case AvVpnServiceStatus.SUSPENDED: return Strings.avStatusSuspended;
+        case AvVpnServiceStatus.UPDATING: return Strings.avStatusUpdating;
+        case AvVpnServiceStatus.SYSTEM_SLEEP: return Strings.avStatusSystemSleep;
+        case AvVpnServiceStatus.SECURE_NETWORK: return Strings.avStatusSecureNetwork;
+        case AvVpnServiceStatus.INITIALIZING_EPC: return Strings.avStatusInitializingEpc;
+        case AvVpnServiceStatus.INSTALLING_EPC: return Strings.avStatusInstallingEpc;
+        case AvVpnServiceStatus.VERIFYING_EPC: return Strings.avStatusVerifyingEpc;
+        case AvVpnServiceStatus.ENROLLING_DEVICE: return Strings.avStatusEnrollingDevice;
+        case AvVpnServiceStatus.CONFIGURING_DEVICE_VPN: return Strings.avStatusConfiguringDeviceVpn;
+        case AvVpnServiceStatus.QUERYING_DEVICE_VPN: return Strings.avStatusQueryingDeviceVpn;
+        case AvVpnServiceStatus.LINKING_DEVICE_VPN: return Strings.avStatusLinkingDeviceVpn;
+        case AvVpnServiceStatus.DISABLING_DEVICE_VPN: return Strings.avStatusDisablingDeviceVpn;
+        default: return Strings.avStatusFailed;
+      }
+    }
+  }
 }

@@ -12,9 +12,7 @@ using System.Threading;
 using System.Threading.Tasks;
 
 using SeltaVan.Service;
-using SeltaVan.Util;
 using System.Windows.Forms;
-using SeltaVan.Gui;
 using System.Linq;
 
 namespace SeltaVan.Model
@@ -174,7 +172,7 @@ namespace SeltaVan.Model
                 }
 
                 string message = string.Format("CONNECT {0}:{1} HTTP/1.1\r\n", remote, service.remote.port) +
-                    $"User-Agent: {Util.Util.GetAssemblyName()}/{Util.Util.GetAppVersion()} (PritaVio {Util.Util.GetAppName(true)}; {Environment.OSVersion.VersionString})\r\n" +
+                    $"User-Agent: {Util.GetAssemblyName()}/{Util.GetAppVersion()} (PritaVio {Util.GetAppName(true)}; {Environment.OSVersion.VersionString})\r\n" +
                     $"Host: {server}\r\n" +
                     "Content-Length: 0\r\n" +
                     "Connection: Keep-Alive\r\n" +

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 
 using Newtonsoft.Json;
 
-using SeltaVan.Util;
 
 namespace SeltaVan.Model
 {
@@ -64,7 +63,7 @@ namespace SeltaVan.Model
             Task.Run(() => {
                 // The request is JSON, then Base64, so it passes as a single URL token to whatever
                 // handles the ConnectTunnel scheme.
-                Process.Start($"ConnectTunnel://{Util.Util.Base64Encode(JsonConvert.SerializeObject(request))}");
+                Process.Start($"ConnectTunnel://{Util.Base64Encode(JsonConvert.SerializeObject(request))}");
             });
         }
 
@@ -77,7 +76,7 @@ namespace SeltaVan.Model
                 PipeName = PIPE_NAME
             };
             Task.Run(() => {
-                SendMessage(CT_PIPE_NAME, Util.Util.Base64Encode(JsonConvert.SerializeObject(request)));
+                SendMessage(CT_PIPE_NAME, Util.Base64Encode(JsonConvert.SerializeObject(request)));
             });
         }
 
@@ -90,7 +89,7 @@ namespace SeltaVan.Model
                 PipeName = PIPE_NAME
             };
             Task.Run(() => {
-                SendMessage(CT_PIPE_NAME, Util.Util.Base64Encode(JsonConvert.SerializeObject(request)));
+                SendMessage(CT_PIPE_NAME, Util.Base64Encode(JsonConvert.SerializeObject(request)));
             });
         }
 

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 using epcwrapperLib;
 
-using SeltaVan.Util;
 
 namespace SeltaVan.Model
 {
