@@ -215,6 +215,9 @@ namespace SeltaVan
                                 {
                                     // current (now)
                                     DateTime now = DateTime.UtcNow;
+                                    // A relative date inverts the operator below, so each file
+                                    // starts again from the operator as given.
+                                    dateOpt = paramLen > 3 ? param[3] : "";
 
                                     // scan date (using selected date and time)
                                     DateTime scanTime = DateTime.MinValue;
