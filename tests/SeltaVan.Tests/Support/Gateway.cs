@@ -64,6 +64,7 @@ namespace SeltaVan.Tests.Support
         public void Dispose()
         {
             Programs.Stop(process);
+            Directory.Delete(Folder, true);
         }
     }
 }

@@ -1,0 +1,200 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SeltaVan.Tests.Support;
+using Xunit;
+
+namespace SeltaVan.Tests
+{
+    /// <summary>
+    /// A session with the gateway stand-in: connect, endpoint checks, status to the browser,
+    /// disconnect, an unreachable gateway.
+    /// </summary>
+    public class SessionTests
+    {
+        private static Gateway NoAgents(Action<JObject> edit = null)
+        {
+            return new Gateway(policy =>
+            {
+                policy["sessionAgents"] = new JArray();
+                edit?.Invoke(policy);
+            });
+        }
+
+        [Fact]
+        public void ConnectReachesConnected()
+        {
+            using (var gateway = NoAgents())
+            using (var session = new Session(gateway))
+            {
+                var status = session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");
+                Assert.Equal(session.SemPort, (string)status["semPort"]);
+                Assert.Equal("1.0.0.0", (string)status["semVersion"]);
+                Assert.True((bool)gateway.State(session.TeamId, "agentinfo")["answers"]["win"]);
+                var posted = gateway.State(session.TeamId, "interrogation").Last;
+                Assert.Equal("EPC", (string)posted["posted"]["type"]);
+                Assert.Equal("ALLOW", (string)posted["result"]["zoneCommand"]);
+                Assert.Contains("/__api__/logon/" + session.TeamId + "/state", gateway.Log);
+                Assert.Contains("/__api__/logon/" + session.TeamId + "/agents", gateway.Log);
+            }
+        }
+
+        [Fact]
+        public void EndpointChecksOfEachLiteralType()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "policy-1.txt"), "abc");
+            var literals = new JArray(
+                Literal("file", "FILE", Path.Combine(dir, "policy-*.txt") + ",<=,3,,,,,a9993e364706816aba3e25717850c26c9cd0d89d"),
+                Literal("dir", "DIRECTORY", dir),
+                Literal("registry", "REGISTRY", @"HKEY_CURRENT_USER\SOFTWARE\Classes\PritaVioSEM,URL Protocol"),
+                Literal("os", "OSVERSION", ">=,1"),
+                Literal("process", "PROCESS", "/bin/sleep.exe"),
+                Literal("domain", "MACHINEDOMAIN", "*"),
+                Literal("cert", "CERTIFICATE", "false,false," + Convert.ToBase64String(new System.Security.Cryptography.X509Certificates.X500DistinguishedName("CN=No Such Issuer").RawData) + ","),
+                Literal("equipment", "EQUIPMENTID", ""),
+                Literal("intune", "INTUNE", ""),
+                Literal("unknown", "NOSUCHTYPE", "x"));
+            var sleep = Programs.Start("sleep", "120");
+            try
+            {
+                using (var gateway = NoAgents(policy => policy["literals"] = literals))
+                using (var session = new Session(gateway))
+                {
+                    Programs.WaitUntil(() => gateway.State(session.TeamId, "interrogation") != null, 60, "the posted checks");
+                    var request = gateway.State(session.TeamId, "interrogation").Last["posted"];
+                    var info = request["interrogation_info"];
+                    foreach (var id in new[] { "file", "dir", "registry", "os", "process", "equipment" })
+                    {
+                        Assert.True((bool)info[id]["result"], id);
+                    }
+                    foreach (var id in new[] { "cert", "unknown" })
+                    {
+                        Assert.False((bool)info[id]["result"], id);
+                    }
+                    Assert.NotNull(info["domain"]);
+                    Assert.NotNull(info["intune"]);
+                    Assert.NotEmpty(Util.Base64Decode((string)info["equipment"]["value"][0]));
+                    var client = request["client_info"];
+                    Assert.Equal("EXTRAWEB", (string)client["client_type"]);
+                    Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), (string)client["userHomeDirectory"]);
+                    Assert.Contains((string)client["user"], new[] { "administrator", "standard" });
+                    // One literal failed, so the gateway denies the session.
+                    var status = session.WaitForStatus(s => (string)s["epcState"] == "epc_logoff");
+                    Assert.Equal("denied", (string)status["sessionState"]);
+                }
+            }
+            finally
+            {
+                Programs.Stop(sleep);
+            }
+        }
+
+        private static JObject Literal(string id, string key, string values)
+        {
+            return new JObject { ["id"] = id, ["key"] = key, ["values"] = values };
+        }
+
+        [Theory]
+        [InlineData("LOGOUT", "denied")]
+        [InlineData("REMEDIATE", null)]
+        public void ZoneCommandIsObeyed(string command, string sessionState)
+        {
+            using (var gateway = NoAgents(policy => policy["zone"]["forceCommand"] = command))
+            using (var session = new Session(gateway))
+            {
+                var status = session.WaitForStatus(s => (string)s["epcState"] == "epc_logoff");
+                Assert.Equal(sessionState, (string)status["sessionState"]);
+                Assert.Equal("0", (string)status["semPort"]);
+                Assert.DoesNotContain("/agents", gateway.Log);
+            }
+        }
+
+        [Fact]
+        public void StatusServerAnswersTheBrowser()
+        {
+            using (var gateway = NoAgents())
+            using (var session = new Session(gateway))
+            {
+                session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");
+                string url = $"http://127.0.0.1:{session.SemPort}/";
+                var options = (HttpWebResponse)Send(url, "OPTIONS");
+                Assert.Equal(HttpStatusCode.NoContent, options.StatusCode);
+                Assert.Equal("*", options.Headers["Access-Control-Allow-Origin"]);
+                Assert.Equal("GET, OPTIONS", options.Headers["Access-Control-Allow-Methods"]);
+                Assert.Equal("true", options.Headers["Access-Control-Allow-Private-Network"]);
+                Assert.Equal(HttpStatusCode.MethodNotAllowed, ((HttpWebResponse)Send(url, "PUT")).StatusCode);
+                Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)Send(url + "favicon.ico", "GET")).StatusCode);
+                var get = (HttpWebResponse)Send(url, "GET");
+                Assert.Equal("*", get.Headers["Access-Control-Allow-Origin"]);
+                Assert.Equal("application/json", get.ContentType);
+            }
+        }
+
+        private static WebResponse Send(string url, string method)
+        {
+            var request = WebRequest.CreateHttp(url);
+            request.Method = method;
+            if (method == "PUT")
+            {
+                request.ContentLength = 0;
+            }
+            try
+            {
+                return request.GetResponse();
+            }
+            catch (WebException e) when (e.Response != null)
+            {
+                return e.Response;
+            }
+        }
+
+        [Fact]
+        public void DisconnectFromTheBrowser()
+        {
+            using (var gateway = NoAgents())
+            using (var session = new Session(gateway))
+            {
+                session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");
+                string request = Util.Base64Encode(JsonConvert.SerializeObject(new Options { Action = Action.Disconnect, TeamId = session.TeamId }));
+                var response = (HttpWebResponse)Send($"http://127.0.0.1:{session.SemPort}/{request}", "GET");
+                Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
+                session.WaitForStatus(s => (string)s["epcState"] == "epc_logoff", 30);
+            }
+        }
+
+        [Fact]
+        public void DisconnectFromASecondInstanceEndsTheSession()
+        {
+            using (var gateway = NoAgents())
+            using (var session = new Session(gateway))
+            {
+                session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");
+                var (code, _) = Programs.RunAgent("--action", "disconnect", "--teamid", session.TeamId);
+                Assert.Equal(0, code);
+                session.WaitForStatus(s => (string)s["epcState"] == "epc_logoff", 30);
+                // After its delay the agent pushes its last status and exits.
+                Assert.True(session.Agent.WaitForExit(90000));
+                Assert.Equal(0, session.Agent.ExitCode);
+                Assert.Equal("epc_logoff", (string)gateway.State(session.TeamId, "status")["status"]["epcState"]);
+            }
+        }
+
+        [Fact]
+        public void UnreachableGatewaySuspendsAndRetries()
+        {
+            var gateway = NoAgents();
+            gateway.Dispose();
+            using (var session = new Session(gateway))
+            {
+                Programs.WaitUntil(() => Regex.Matches(session.Log, "reconnecting session in 5 seconds").Count >= 2, 30, "two retries");
+                Assert.True(Regex.Matches(session.Log, @"GetAPIVersion\(\)").Count >= 2);
+            }
+        }
+    }
+}
