@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text;
 using System.Management;
 using System.Reflection;
 using System.Runtime.CompilerServices;
@@ -170,6 +171,20 @@ namespace WinHost
 
         private static string Dmi(string name) => Read("/sys/class/dmi/id/" + name);
 
+        /// <summary>"OEMID  - revision" from the header of the ACPI FADT, or null.</summary>
+        private static string AcpiOem()
+        {
+            try
+            {
+                var header = File.ReadAllBytes("/sys/firmware/acpi/tables/FACP");
+                return $"{Encoding.ASCII.GetString(header, 10, 6)} - {BitConverter.ToUInt32(header, 24):X}";
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
         private static ulong? MemInfoKb(params string[] keys)
         {
             var lines = (Read("/proc/meminfo") ?? "").Split('\n');
@@ -208,7 +223,9 @@ namespace WinHost
             r["Manufacturer"] = vendor;
             r["SMBIOSBIOSVersion"] = version;
             r["Version"] = version == null ? null : vendor != null ? $"{vendor} - {version}" : version;
-            r["BIOSVersion"] = version == null ? null : new[] { (string)r["Version"] };
+            // As on Windows: the ACPI tables' OEM id and revision first, then the SMBIOS version.
+            var versions = new[] { AcpiOem(), (string)r["Version"] }.Where(v => v != null).ToArray();
+            r["BIOSVersion"] = versions.Length == 0 ? null : versions;
             r["SerialNumber"] = Dmi("product_serial");
             r["ReleaseDate"] = DateTime.TryParseExact(date, "MM/dd/yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d)
                 ? d.ToString("yyyyMMdd") + "000000.000000+000" : null;
