@@ -22,13 +22,15 @@ namespace SeltaVan
             AutoSize = true;
             AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
-            var layout = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Padding = new Padding(12) };
+            var layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(12) };
+            var levelRow = new FlowLayoutPanel { AutoSize = true, WrapContents = false };
             var logLevel = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList, Width = 160 };
             logLevel.Items.AddRange(new object[] { LogLevel.Info, LogLevel.Debug });
             logLevel.SelectedItem = (LogLevel)Math.Max((byte)LogLevel.Info, Math.Min((byte)LogLevel.Debug, Settings.Default.LogLevel));
             logLevel.SelectedIndexChanged += (sender, e) => appService.SetLogLevel((LogLevel)logLevel.SelectedItem);
-            layout.Controls.Add(new Label { Text = Strings.logLevel, AutoSize = true, Anchor = AnchorStyles.Left });
-            layout.Controls.Add(logLevel);
+            levelRow.Controls.Add(new Label { Text = Strings.logLevel, AutoSize = true, Anchor = AnchorStyles.Left });
+            levelRow.Controls.Add(logLevel);
+            layout.Controls.Add(levelRow);
 
             var clearButton = new Button { Text = Strings.clearLogs, AutoSize = true };
             clearButton.Click += (sender, e) =>
@@ -40,10 +42,9 @@ namespace SeltaVan
             exportButton.Click += (sender, e) => ExportLogs();
             var closeButton = new Button { Text = Strings.close, AutoSize = true, DialogResult = DialogResult.Cancel };
             closeButton.Click += (sender, e) => Close();
-            var buttons = new FlowLayoutPanel { AutoSize = true, Margin = new Padding(0, 12, 0, 0) };
+            var buttons = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, 12, 0, 0) };
             buttons.Controls.AddRange(new Control[] { clearButton, exportButton, closeButton });
             layout.Controls.Add(buttons);
-            layout.SetColumnSpan(buttons, 2);
 
             Controls.Add(layout);
             CancelButton = closeButton;

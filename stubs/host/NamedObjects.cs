@@ -147,7 +147,8 @@ namespace WinHost
             return false;
         }
     
-        // ---- named events: byte 0 of the file is the state ('1' signaled), byte 1 the mode ('A' auto reset) ----
+        // ---- named events: byte 0 of the file is the state ('1' signaled), byte 1 the mode ('A' auto reset),
+        // byte 2 counts Sets: a Set releases the waiters of a manual-reset event even when a Reset follows at once ----
         private sealed class Event { public int Fd; }
         private static readonly Dictionary<string, Event> eventsByName = new Dictionary<string, Event>();
         private static readonly ConditionalWeakTable<EventWaitHandle, Event> events = new ConditionalWeakTable<EventWaitHandle, Event>();
@@ -187,20 +188,22 @@ namespace WinHost
 
         private static byte[] ReadEvent(Event ev)
         {
-            var b = new byte[2];
-            pread(ev.Fd, b, 2, 0);
+            var b = new byte[3];
+            pread(ev.Fd, b, 3, 0);
             return b;
         }
 
         private static bool WaitEvent(Event ev, long timeoutMs)
         {
             var deadline = timeoutMs < 0 ? DateTime.MaxValue : DateTime.UtcNow.AddMilliseconds(timeoutMs);
+            int sets = -1;
             while (true)
             {
                 lock (ev)
                 {
                     var b = ReadEvent(ev);
-                    if (b[0] == '1')
+                    if (sets < 0) sets = b[2];
+                    if (b[0] == '1' || (b[1] == 'M' && b[2] != sets))
                     {
                         if (b[1] == 'A') pwrite(ev.Fd, new[] { (byte)'0' }, 1, 0);
                         return true;
@@ -215,7 +218,11 @@ namespace WinHost
         private static bool EventSet(EventWaitHandle __instance, ref bool __result)
         {
             if (!events.TryGetValue(__instance, out var ev)) return true;
-            __result = pwrite(ev.Fd, new[] { (byte)'1' }, 1, 0) == 1;
+            lock (ev)
+            {
+                var b = ReadEvent(ev);
+                __result = pwrite(ev.Fd, new[] { (byte)'1', b[1], (byte)(b[2] + 1) }, 3, 0) == 3;
+            }
             return false;
         }
 

@@ -129,7 +129,7 @@ namespace SeltaVan.Tests
             using (var form = new PreferencesForm())
             {
                 form.Show();
-                var logLevel = form.Controls[0].Controls.OfType<ComboBox>().Single();
+                var logLevel = form.Controls[0].Controls[0].Controls.OfType<ComboBox>().Single();
                 Assert.Equal(new object[] { LogLevel.Info, LogLevel.Debug }, logLevel.Items.Cast<object>().ToArray());
                 logLevel.SelectedItem = LogLevel.Debug;
                 Assert.Equal((byte)LogLevel.Debug, Properties.Settings.Default.LogLevel);
