@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 
 using Newtonsoft.Json;
 
-
 namespace SeltaVan.Model
 {
 

@@ -3,7 +3,6 @@ using System.Runtime.InteropServices;
 
 using epcwrapperLib;
 
-
 namespace SeltaVan.Model
 {
     /// <summary>

@@ -1,0 +1,26 @@
+#!/usr/bin/env bash
+# Starts a program of this repository with what it needs from stubs/: the gateway stand-in on
+# 127.0.0.1:8443 with stubs/gateway/policy.json (started once, its certificate trusted by Mono),
+# a virtual display when there is none, and the Windows host stand-in.
+#   ./start.sh agent [options]          the agent, e.g. --action connect --server 127.0.0.1:8443 --teamid team1
+#   ./start.sh ixvotro SETUP OPTIONS    the updater
+#   ./start.sh open URL                 a link, as a browser opens it (e.g. PritaVioSEM://...)
+set -euo pipefail
+cd "$(dirname "$0")"
+[ -f stubs/host/bin/Debug/net48/WinHost.exe ] || ./build.sh
+if ! (exec 3<>/dev/tcp/127.0.0.1/8443) 2>/dev/null; then
+  python3 stubs/gateway/gateway.py --trust >/dev/null
+  nohup python3 stubs/gateway/gateway.py --port 8443 --policy stubs/gateway/policy.json > stubs/gateway/gateway.log 2>&1 &
+  for _ in $(seq 50); do (exec 3<>/dev/tcp/127.0.0.1/8443) 2>/dev/null && break; sleep 0.2; done
+fi
+what=$1; shift
+case "$what" in
+  agent) set -- 002_SeltaVan/bin/Debug/net48/TelbetroWebAgent.exe "$@" ;;
+  ixvotro) set -- 002_SeltaVan/bin/Debug/net48/IxvoTro.exe "$@" ;;
+  open) set -- --open "$@" ;;
+  *) echo "usage: $0 agent|ixvotro|open ..." >&2; exit 2 ;;
+esac
+if [ -z "${DISPLAY:-}" ]; then
+  exec xvfb-run -a stubs/host/run.sh "$@"
+fi
+exec stubs/host/run.sh "$@"
