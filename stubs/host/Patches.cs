@@ -68,6 +68,7 @@ namespace WinHost
             Patch(typeof(Process).GetMethod("Start", BindingFlags.Public | BindingFlags.Instance, null, Type.EmptyTypes, null),
                 nameof(ProcessStart), nameof(ProcessStarted));
             Patch(AccessTools.PropertyGetter(typeof(Process), "MainWindowTitle"), nameof(MainWindowTitle));
+            Patch(AccessTools.PropertyGetter(typeof(Process), "ProcessName"), postfix: nameof(ProcessName));
             Patch(AccessTools.PropertyGetter(typeof(Process), "MainWindowHandle"), nameof(MainWindowHandle));
             AppDomain.CurrentDomain.AssemblyLoad += (s, e) => { if (e.LoadedAssembly.GetName().Name == "System.Windows.Forms") PatchForms(e.LoadedAssembly); };
             var forms = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == "System.Windows.Forms");
@@ -258,6 +259,19 @@ namespace WinHost
             si.FileName = run.Item1;
             si.Arguments = run.Item2;
             si.UseShellExecute = false;
+        }
+
+        /// <summary>A program run by this host is named after its own file (Mono names it after mono-sgen).</summary>
+        private static void ProcessName(Process __instance, ref string __result)
+        {
+            try
+            {
+                var argv = File.ReadAllText($"/proc/{__instance.Id}/cmdline").Split('\0');
+                int host = Array.FindIndex(argv, a => Path.GetFileName(a) == Path.GetFileName(Shell.HostExe));
+                if (host > 0 && host + 1 < argv.Length && !argv[host + 1].StartsWith("--"))
+                    __result = Path.GetFileNameWithoutExtension(argv[host + 1]);
+            }
+            catch (Exception) { }
         }
 
         private static void ProcessStarted(Process __instance, object[] __state)
