@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Starts a program of this repository with what it needs from stubs/: the gateway stand-in on
 # 127.0.0.1:8443 with stubs/gateway/policy.json (started once, its certificate trusted by Mono),
-# a virtual display (:99) when there is none, and the Windows host stand-in.
+# a virtual display (:42) when there is none, and the Windows host stand-in.
 #   ./start.sh agent [options]          the agent, e.g. --action connect --server 127.0.0.1:8443 --teamid team1
 #   ./start.sh ixvotro SETUP OPTIONS    the updater
 #   ./start.sh open URL                 a link, as a browser opens it (e.g. PritaVioSEM://...)
@@ -23,7 +23,7 @@ esac
 if [ -z "${DISPLAY:-}" ]; then
   # One virtual display for all the programs, so that a program started by another (after an
   # update, say) still has it.
-  export DISPLAY=:99
-  [ -e /tmp/.X11-unix/X99 ] || { nohup Xvfb :99 -screen 0 1280x1024x24 >/dev/null 2>&1 & sleep 1; }
+  export DISPLAY=:42
+  [ -e /tmp/.X11-unix/X42 ] || { nohup Xvfb :42 -screen 0 1280x1024x24 >/dev/null 2>&1 & sleep 1; }
 fi
 exec stubs/host/run.sh "$@"
