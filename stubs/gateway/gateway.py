@@ -20,6 +20,9 @@
 #   is_ct_allow, tunnelClientsDisabled: bools
 #   branding           {"checksum": path, "custom": path}: GET <loc>/branding/<type>
 #   files              {"/url/path": local path, "/url/prefix/": local folder}: downloads (session cookie)
+#   failures           {"license" | "EPC" | "RECURRING_EPC": [code or null, ...]}: the n-th GET <loc>/license,
+#                      or POST <loc>/interrogation of that type, of a teamid is answered with the n-th code
+#                      (4xx/5xx); null, or past the list's end, gives the usual answer
 #   Relative local paths are resolved against the policy file's folder.
 # <loc> is /__api__/logon/<teamid>. A teamid becomes a known logon when it reads or posts agentinfo
 # or posts status, and stops being one at DELETE <loc>. Downloads and CONNECT need the cookie
@@ -33,6 +36,7 @@ TEAMID = r"(?P<team>[A-Za-z0-9_~-][A-Za-z0-9_.~-]*)"
 lock = threading.Lock()
 known = set()          # teamids of live logons
 sessions = {}          # teamid -> {"context": int, "zone": last zoneCommand}
+served = {}            # (teamid, kind) -> requests of that kind so far, for the policy's "failures"
 
 
 class Refusal(Exception):
@@ -190,6 +194,15 @@ class Gateway(BaseHTTPRequestHandler):
 
     do_GET = do_POST = do_PATCH = do_DELETE = do_PUT = do_HEAD = dispatch
 
+    def failure(self, p, team, kind):
+        codes = p.get("failures", {}).get(kind) or []
+        with lock:
+            n = served[team, kind] = served.get((team, kind), -1) + 1
+        if n < len(codes) and codes[n] is not None:
+            if not 400 <= int(codes[n]) < 600:
+                raise ValueError("failures: %s is not an error code" % codes[n])
+            raise Refusal(int(codes[n]), "%s answered %s by the policy's failures" % (kind, codes[n]))
+
     # ---- API ----
     def version(self, p):
         self.send(200, {"version": p.get("version", "")})
@@ -221,6 +234,7 @@ class Gateway(BaseHTTPRequestHandler):
         raise Refusal(403, "not licensed")
 
     def get_license(self, p, team):
+        self.failure(p, team, "license")
         self.send(200, {"licensed": False})
 
     def post_license(self, p, team):
@@ -235,6 +249,7 @@ class Gateway(BaseHTTPRequestHandler):
         posted = self.body()
         if not isinstance(posted, dict) or posted.get("type") not in ("EPC", "RECURRING_EPC"):
             raise Refusal(400, "type must be EPC or RECURRING_EPC")
+        self.failure(p, team, posted["type"])
         info = posted.get("interrogation_info") or {}
         if not isinstance(info, dict):
             raise Refusal(400, "interrogation_info must be an object")
