@@ -79,7 +79,20 @@ namespace WinHost
 
             foreach (var m in typeof(Marshal).GetMethods().Where(m => m.Name == "PtrToStringAuto"))
                 Patch(m, nameof(PtrToStringAuto));
+
+            foreach (var c in typeof(System.Drawing.Font).GetConstructors().Where(c => c.GetParameters().FirstOrDefault()?.ParameterType == typeof(System.Drawing.FontFamily)))
+                Patch(c, nameof(FontOfFamily));
         }
+
+        // ---- fonts: libgdiplus cannot draw a family of a PrivateFontCollection; the family of that name can ----
+        private static void FontOfFamily(ref System.Drawing.FontFamily family)
+        {
+            try { family = new System.Drawing.FontFamily(family.Name); } catch (ArgumentException) { }
+        }
+
+        // ---- MessageBox: native on Windows, it leaves the thread's SynchronizationContext as it was ----
+        private static void KeepContext(out System.Threading.SynchronizationContext __state) => __state = System.Threading.SynchronizationContext.Current;
+        private static void RestoreContext(System.Threading.SynchronizationContext __state) => System.Threading.SynchronizationContext.SetSynchronizationContext(__state);
 
         private static void Patch(MethodBase method, string prefix = null, string postfix = null)
         {
@@ -311,6 +324,8 @@ namespace WinHost
         {
             formType = forms.GetType("System.Windows.Forms.Form");
             Patch(forms.GetType("System.Windows.Forms.Control").GetMethod("CreateHandle", All), postfix: nameof(FormCreated));
+            foreach (var m in forms.GetType("System.Windows.Forms.MessageBox").GetMethods().Where(m => m.Name == "Show"))
+                Patch(m, nameof(KeepContext), nameof(RestoreContext));
         }
 
         private static void FormCreated(object __instance)

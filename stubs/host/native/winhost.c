@@ -150,6 +150,13 @@ void *AddFontMemResourceEx(const void *pbFont, DWORD cbFont, void *pdv, DWORD *p
     void *copy = malloc(cbFont);
     memcpy(copy, pbFont, cbFont);
     *pcFonts = 1;
+    /* as on Windows, the process's text output finds the font by its family name: fontconfig gets a file of it */
+    char path[] = "/tmp/winhost-font-XXXXXX";
+    int fd = mkstemp(path);
+    void *fc = dlopen("libfontconfig.so.1", RTLD_NOW);
+    int (*add)(void *, const char *) = fc ? (int (*)(void *, const char *))dlsym(fc, "FcConfigAppFontAddFile") : NULL;
+    if (fd >= 0 && write(fd, pbFont, cbFont) == (ssize_t)cbFont && add) add(NULL, path);
+    if (fd >= 0) close(fd);
     return copy;
 }
 
