@@ -51,7 +51,7 @@ def make_cert(cert, key):
     # because Mono's TLS checks a host given as an IP address against the DNS names only.
     r = subprocess.run(["openssl", "req", "-x509", "-newkey", "rsa:2048", "-nodes", "-days", "825",
                     "-keyout", key, "-out", cert, "-subj", "/CN=localhost/O=Gateway stand-in %s" % os.urandom(4).hex(),
-                    "-addext", "subjectAltName=DNS:localhost,IP:127.0.0.1,DNS:127.0.0.1",
+                    "-addext", "subjectAltName=DNS:localhost,IP:127.0.0.1,DNS:127.0.0.1,DNS:gateway.localhost",
                     "-addext", "keyUsage=critical,digitalSignature,keyEncipherment,keyCertSign",
                     "-addext", "extendedKeyUsage=serverAuth"], capture_output=True, text=True)
     if r.returncode:
