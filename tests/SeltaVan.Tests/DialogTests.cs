@@ -153,9 +153,8 @@ namespace SeltaVan.Tests
         public void DeviceAuthorizationAcceptConnectsDeclineStops(int registerDeviceState, bool accept)
         {
             const string warning = "This device's name and serial number are recorded to authorize it for remote access.";
-            using (var gateway = new Gateway(policy =>
+            using (var gateway = Gateway.NoAgents(policy =>
             {
-                policy["sessionAgents"] = new JArray();
                 policy["registerDeviceState"] = registerDeviceState;
                 policy["dataPrivacyWarning"] = warning;
             }))
@@ -179,9 +178,8 @@ namespace SeltaVan.Tests
         [InlineData(false)]
         public void RequiredUpdateOkGoesOnToTheUpdateCancelStops(bool ok)
         {
-            using (var gateway = new Gateway(policy =>
+            using (var gateway = Gateway.NoAgents(policy =>
             {
-                policy["sessionAgents"] = new JArray();
                 policy["agents"]["SEM"]["windows"] = "2.0.0.0";
                 policy["dependence_file"] = JObject.FromObject(new { semNotifyUser = true, semUpdateAlways = false, semThresholdVersion = "2.0.0.0" });
                 // the setup is not served, so that nothing gets installed: the update itself is UpdateTests'

@@ -16,18 +16,13 @@ namespace SeltaVan.Tests
     /// </summary>
     public class LogTests
     {
-        private static Gateway NoAgents()
-        {
-            return new Gateway(policy => policy["sessionAgents"] = new JArray());
-        }
-
         [Fact]
         public void LogLevelIsKeptAndTheRunningAgentFollowsIt()
         {
             // As the only instance: it sets the level, waits and exits.
             var (code, _) = Programs.RunAgent("--action", "setloglevel", "--loglevel", "debug");
             Assert.Equal(0, code);
-            using (var gateway = NoAgents())
+            using (var gateway = Gateway.NoAgents())
             using (var session = new Session(gateway))
             {
                 session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");
@@ -52,7 +47,7 @@ namespace SeltaVan.Tests
         {
             Directory.CreateDirectory(EpcLogFolder);
             File.WriteAllText(Path.Combine(EpcLogFolder, "epc.log"), "advanced epc");
-            using (var gateway = NoAgents())
+            using (var gateway = Gateway.NoAgents())
             using (var session = new Session(gateway))
             {
                 session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");
@@ -106,7 +101,7 @@ namespace SeltaVan.Tests
             }
             try
             {
-                using (var gateway = NoAgents())
+                using (var gateway = Gateway.NoAgents())
                 using (var session = new Session(gateway))
                 {
                     session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");

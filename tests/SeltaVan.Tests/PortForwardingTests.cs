@@ -151,7 +151,7 @@ namespace SeltaVan.Tests
         [Fact]
         public void InactiveProxyAnswersWithStubs()
         {
-            using (var gateway = new Gateway(policy => policy["sessionAgents"] = new JArray()))
+            using (var gateway = Gateway.NoAgents())
             using (var session = new Session(gateway))
             {
                 session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");

@@ -16,19 +16,10 @@ namespace SeltaVan.Tests
     /// </summary>
     public class SessionTests
     {
-        private static Gateway NoAgents(Action<JObject> edit = null)
-        {
-            return new Gateway(policy =>
-            {
-                policy["sessionAgents"] = new JArray();
-                edit?.Invoke(policy);
-            });
-        }
-
         [Fact]
         public void ConnectReachesConnected()
         {
-            using (var gateway = NoAgents())
+            using (var gateway = Gateway.NoAgents())
             using (var session = new Session(gateway))
             {
                 var status = session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");
@@ -63,7 +54,7 @@ namespace SeltaVan.Tests
             var sleep = Programs.Start("sleep", "120");
             try
             {
-                using (var gateway = NoAgents(policy => policy["literals"] = literals))
+                using (var gateway = Gateway.NoAgents(policy => policy["literals"] = literals))
                 using (var session = new Session(gateway))
                 {
                     Programs.WaitUntil(() => gateway.State(session.TeamId, "interrogation") != null, 60, "the posted checks");
@@ -105,7 +96,7 @@ namespace SeltaVan.Tests
         [InlineData("REMEDIATE", null)]
         public void ZoneCommandIsObeyed(string command, string sessionState)
         {
-            using (var gateway = NoAgents(policy => policy["zone"]["forceCommand"] = command))
+            using (var gateway = Gateway.NoAgents(policy => policy["zone"]["forceCommand"] = command))
             using (var session = new Session(gateway))
             {
                 var status = session.WaitForStatus(s => (string)s["epcState"] == "epc_logoff");
@@ -118,7 +109,7 @@ namespace SeltaVan.Tests
         [Fact]
         public void StatusServerAnswersTheBrowser()
         {
-            using (var gateway = NoAgents())
+            using (var gateway = Gateway.NoAgents())
             using (var session = new Session(gateway))
             {
                 session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");
@@ -157,7 +148,7 @@ namespace SeltaVan.Tests
         [Fact]
         public void DisconnectFromTheBrowser()
         {
-            using (var gateway = NoAgents())
+            using (var gateway = Gateway.NoAgents())
             using (var session = new Session(gateway))
             {
                 session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");
@@ -171,7 +162,7 @@ namespace SeltaVan.Tests
         [Fact]
         public void DisconnectFromASecondInstanceEndsTheSession()
         {
-            using (var gateway = NoAgents())
+            using (var gateway = Gateway.NoAgents())
             using (var session = new Session(gateway))
             {
                 session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");
@@ -188,7 +179,7 @@ namespace SeltaVan.Tests
         [Fact]
         public void UnreachableGatewaySuspendsAndRetries()
         {
-            var gateway = NoAgents();
+            var gateway = Gateway.NoAgents();
             gateway.Dispose();
             using (var session = new Session(gateway))
             {

@@ -18,15 +18,6 @@ namespace SeltaVan.Tests
     /// </summary>
     public class TimerTests
     {
-        private static Gateway NoAgents(Action<JObject> edit = null)
-        {
-            return new Gateway(policy =>
-            {
-                policy["sessionAgents"] = new JArray();
-                edit?.Invoke(policy);
-            });
-        }
-
         /// <summary>
         /// The requests of a team that the gateway logged: time, method and answer, for a path
         /// after /__api__/logon/team (a regular expression).
@@ -82,7 +73,7 @@ namespace SeltaVan.Tests
                     })
                 });
             }))
-            using (var busy = NoAgents(policy => policy["failures"] = new JObject { ["license"] = new JArray(503) }))
+            using (var busy = Gateway.NoAgents(policy => policy["failures"] = new JObject { ["license"] = new JArray(503) }))
             using (var asked = new Session(gateway))
             using (var proxied = new Session(gateway))
             using (var retried = new Session(busy, "--gtoservice", gateway.Server))
@@ -145,7 +136,7 @@ namespace SeltaVan.Tests
         [Fact]
         public void InactivityOfTheDisplayEndsTheSession()
         {
-            using (var gateway = NoAgents(policy => policy["inactivityTimeout"] = 65))
+            using (var gateway = Gateway.NoAgents(policy => policy["inactivityTimeout"] = 65))
             using (var session = new Session(gateway))
             {
                 string port = SemPort(session);
@@ -194,17 +185,17 @@ namespace SeltaVan.Tests
             File.WriteAllText(marker, "present");
             try
             {
-                using (var fileGateway = NoAgents(policy =>
+                using (var fileGateway = Gateway.NoAgents(policy =>
                 {
                     policy["epcUpdateInterval"] = 10;
                     policy["literals"] = new JArray(new JObject { ["id"] = "marker", ["key"] = "FILE", ["values"] = marker });
                 }))
-                using (var busyGateway = NoAgents(policy =>
+                using (var busyGateway = Gateway.NoAgents(policy =>
                 {
                     policy["epcUpdateInterval"] = 10;
                     policy["failures"] = new JObject { ["RECURRING_EPC"] = new JArray(503, 404) };
                 }))
-                using (var badGateway = NoAgents(policy =>
+                using (var badGateway = Gateway.NoAgents(policy =>
                 {
                     policy["epcUpdateInterval"] = 10;
                     policy["failures"] = new JObject { ["RECURRING_EPC"] = new JArray(400) };
@@ -259,7 +250,7 @@ namespace SeltaVan.Tests
             try
             {
                 Programs.WaitUntil(() => Programs.Output(browser).StartsWith("0x") && Programs.Output(other).StartsWith("0x"), 30, "the browser windows");
-                using (var gateway = NoAgents())
+                using (var gateway = Gateway.NoAgents())
                 using (var session = new Session(gateway, "--useragent", "mozilla/5.0 (x11) applewebkit/537.36 (khtml, like gecko) chrome/120.0", "--title", title))
                 {
                     WaitForState(SemPort(session), "epc_completed", 60);

@@ -62,6 +62,18 @@ namespace SeltaVan.Tests.Support
         }
 
         /// <summary>
+        /// A gateway whose sessions start no access agents.
+        /// </summary>
+        public static Gateway NoAgents(Action<JObject> edit = null)
+        {
+            return new Gateway(policy =>
+            {
+                policy["sessionAgents"] = new JArray();
+                edit?.Invoke(policy);
+            });
+        }
+
+        /// <summary>
         /// The gateway reads its policy on every request, so a change takes effect at once.
         /// </summary>
         public void WritePolicy()
