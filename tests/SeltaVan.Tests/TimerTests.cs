@@ -86,13 +86,19 @@ namespace SeltaVan.Tests
                 using (var client = new TcpClient("127.0.0.1", local))
                 {
                     Assert.Equal("open", EchoServer.RoundTrip(client, "open"));
-                    // The browser keeps asking; the client keeps using its connection.
+                    // The browser keeps asking until shortly before the check, not while an agent
+                    // stops (its status server and its stop share the tunnel list); the client keeps
+                    // using its connection.
+                    var quiet = DateTime.Now.AddSeconds(270);
                     var deadline = DateTime.Now.AddSeconds(360);
                     while (Requests(gateway, retried.TeamId, "/status").Count == 0 || Requests(gateway, proxied.TeamId, "/license").Count == 0
                            || Requests(gateway, asked.TeamId, "/license").Count == 0)
                     {
                         Assert.True(DateTime.Now < deadline, "no licence checks within 360 seconds");
-                        foreach (var port in new[] { askedPort, proxiedPort, retriedPort }) Programs.AgentStatus(port);
+                        if (DateTime.Now < quiet)
+                        {
+                            foreach (var port in new[] { askedPort, proxiedPort, retriedPort }) Programs.AgentStatus(port);
+                        }
                         Assert.Equal("ping", EchoServer.RoundTrip(client, "ping"));
                         Thread.Sleep(10000);
                     }
