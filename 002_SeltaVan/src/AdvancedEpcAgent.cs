@@ -63,6 +63,22 @@ namespace SeltaVan
 
         public async Task Install(LogonAgent logonAgent, String path)
         {
+            logger.LogDebug(TAG, "Installing Advanced EPC from " + path);
+            String downloadedFileName = Path.GetFileName(path);
+            String storePath = downloadedFileName.Equals("opswat_epc.msi") ? Util.GetOpswatFolder() : Util.GetDownloadFolder();
+
+            String epcMsiFile = Path.Combine(storePath, downloadedFileName);
+            HttpStatusCode httpStatus = await logonAgent.DownloadFile(path, epcMsiFile);
+            logger.LogDebug(TAG, String.Format("DownloadFile Status: {0}", httpStatus));
+
+            // The existing client is uninstalled only once the new package is here.
+            if (httpStatus != HttpStatusCode.OK)
+            {
+                return;
+            }
+
+            logger.LogDebug(TAG, "Advanced EPC file downloaded to " + epcMsiFile);
+
             try
             {
                 logger.LogDebug(TAG, "Uninstalling existing client...");
@@ -85,21 +101,6 @@ namespace SeltaVan
             {
                 logger.LogError(TAG, "Uninstall failed; Reason <" + e.Message + ">");
             }
-
-            logger.LogDebug(TAG, "Installing Advanced EPC from " + path);
-            String downloadedFileName = Path.GetFileName(path);
-            String storePath = downloadedFileName.Equals("opswat_epc.msi") ? Util.GetOpswatFolder() : Util.GetDownloadFolder();
-
-            String epcMsiFile = Path.Combine(storePath, downloadedFileName);
-            HttpStatusCode httpStatus = await logonAgent.DownloadFile(path, epcMsiFile);
-            logger.LogDebug(TAG, String.Format("DownloadFile Status: {0}", httpStatus));
-
-            if (httpStatus != HttpStatusCode.OK)
-            {
-                return;
-            }
-
-            logger.LogDebug(TAG, "Advanced EPC file downloaded to " + epcMsiFile);
 
             try
             {

@@ -123,6 +123,37 @@ namespace SeltaVan.Tests
         }
 
         [Fact]
+        public void AWrapperUpdateThatCannotBeDownloadedLeavesTheInstalledWrapper()
+        {
+            string team = Guid.NewGuid().ToString("N");
+            Msiexec("/i", Path.Combine(Programs.Root, "stubs", "epcwrapper", "bin", "opswat_epc.msi"), "/qn");
+            Process agent = null;
+            using (var gateway = new Gateway(p =>
+            {
+                p["agents"]["OPSWAT"] = new JObject { ["windows"] = "17.09.04.10" };
+                p["dependence_file"] = JObject.FromObject(new { opswat_agent = "/postauthEPC/missing/opswat_epc.msi" });
+                p["literals"] = JArray.FromObject(new[] { new { id = "av", key = "OPSWATAV", values = "sleep" } });
+            }))
+            {
+                try
+                {
+                    agent = Programs.StartAgent("--action", "connect", "--server", gateway.Server, "--teamid", team);
+                    Programs.WaitUntil(() => gateway.State(team, "interrogation") != null, 60, "the endpoint check");
+                    Assert.Contains("GET /postauthEPC/missing/opswat_epc.msi", gateway.Log);
+                    using (var key = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\" + OpswatProduct))
+                    {
+                        Assert.Equal("17.09.04.09", (string)key?.GetValue("DisplayVersion"));
+                    }
+                }
+                finally
+                {
+                    Programs.Stop(agent);
+                    Msiexec("/x", OpswatProduct, "/qn");
+                }
+            }
+        }
+
+        [Fact]
         public void CacheCleanerRunsForTheSessionAndCleansWhenItIsStopped()
         {
             string team = Guid.NewGuid().ToString("N");
