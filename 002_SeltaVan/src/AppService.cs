@@ -77,7 +77,11 @@ namespace SeltaVan
 
             this.context.AppState.AppRequest.Options = options;
 
-            if (options.Action == Action.Disconnect)
+            if (options.Action == Action.Connect)
+            {
+                this.appListener.Connect();
+            }
+            else if (options.Action == Action.Disconnect)
             {
                 this.appListener.Disconnect();
             }

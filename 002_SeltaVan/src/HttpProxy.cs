@@ -21,6 +21,7 @@ namespace SeltaVan
     private System.Net.HttpListener httpListener;
     private CancellationTokenSource vpnProxyTask;
     private bool keepListening = true;
+    private string gatewayOrigin;
 
     public int LocalPort { get; private set; }
 
@@ -29,6 +30,8 @@ namespace SeltaVan
       this.context = context;
       LocalPort = GetPort();
       var prefix = $"http://{IPAddress.Loopback}:{LocalPort}/";
+      // Only the pages of the gateway that the session logs on to may send commands and read the status.
+      gatewayOrigin = new Uri($"https://{context.AppState.Options.Server}").GetLeftPart(UriPartial.Authority);
 
       httpListener = new System.Net.HttpListener();
       // Add the prefixes.
@@ -43,7 +46,9 @@ namespace SeltaVan
     public void Dispose()
     {
       keepListening = false;
-      
+      // Stopping the listener ends the wait in GetContext, so the accept loop ends.
+      httpListener.Stop();
+
       if (vpnProxyTask != null)
       {
         vpnProxyTask.Cancel();
@@ -62,9 +67,10 @@ namespace SeltaVan
 
     private void AcceptConnections()
     {
-      try
+      // A request that fails is logged, and the next one is served.
+      while (keepListening)
       {
-        while (keepListening)
+        try
         {
           var ctx = httpListener.GetContext();
           
@@ -112,12 +118,13 @@ namespace SeltaVan
           if (options != null && options.Action != Action.Status)
           {
             // send message...
+            var fromGateway = gatewayOrigin.Equals(request.Headers["Origin"], StringComparison.OrdinalIgnoreCase);
             var hash = Util.GetHash(string.Format("{0}-{1}",
               WindowsIdentity.GetCurrent().User.AccountDomainSid, options.TeamId));
             switch (options.Action)
             {
-              case Action.Connect:
-              case Action.Disconnect:
+              case Action.Connect when fromGateway:
+              case Action.Disconnect when fromGateway:
                 // send the post message...
                 AppService.PostMessage(hash, Util.Base64Encode(Newtonsoft.Json.JsonConvert.SerializeObject(options)));
 
@@ -136,7 +143,7 @@ namespace SeltaVan
 
             //Write the response info
             var buffer = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(context.AppState.AgentStatus));
-            response.AppendHeader("Access-Control-Allow-Origin", "*");
+            response.AppendHeader("Access-Control-Allow-Origin", gatewayOrigin);
             response.ContentType = "application/json";
             response.ContentLength64 = (long)buffer.Length;
             response.StatusCode = (int)HttpStatusCode.OK;
@@ -146,21 +153,18 @@ namespace SeltaVan
             response.OutputStream.Close();
           }
         }
+        catch (System.Exception e)
+        {
+          logger.LogError(TAG, e);
+        }
       }
-      catch (System.Exception e)
-      {
-        logger.LogError(TAG, e);
-      }
-      finally
-      {
-        httpListener.Stop();
-      }
+      httpListener.Stop();
     }
 
     private void SendErrorResponse(HttpListenerResponse response, HttpStatusCode statusCode, string statusResponse, bool preflight = false)
     {
       logger.LogError(TAG, $"{statusCode}: {statusResponse}");
-      response.AppendHeader("Access-Control-Allow-Origin", "*");
+      response.AppendHeader("Access-Control-Allow-Origin", gatewayOrigin);
       if (preflight)
       {
         response.AppendHeader("Access-Control-Allow-Methods", "GET, OPTIONS");

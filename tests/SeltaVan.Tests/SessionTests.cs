@@ -116,21 +116,32 @@ namespace SeltaVan.Tests
                 string url = $"http://127.0.0.1:{session.SemPort}/";
                 var options = (HttpWebResponse)Send(url, "OPTIONS");
                 Assert.Equal(HttpStatusCode.NoContent, options.StatusCode);
-                Assert.Equal("*", options.Headers["Access-Control-Allow-Origin"]);
+                Assert.Equal("https://" + gateway.Server, options.Headers["Access-Control-Allow-Origin"]);
                 Assert.Equal("GET, OPTIONS", options.Headers["Access-Control-Allow-Methods"]);
                 Assert.Equal("true", options.Headers["Access-Control-Allow-Private-Network"]);
                 Assert.Equal(HttpStatusCode.MethodNotAllowed, ((HttpWebResponse)Send(url, "PUT")).StatusCode);
                 Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)Send(url + "favicon.ico", "GET")).StatusCode);
+                // a request that fails while it is served leaves the server serving the next one
+                using (var client = new System.Net.Sockets.TcpClient("127.0.0.1", int.Parse(session.SemPort)) { ReceiveTimeout = 10000 })
+                {
+                    var post = System.Text.Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nHost: 127.0.0.1\r\n\r\n");
+                    client.GetStream().Write(post, 0, post.Length);
+                    client.GetStream().ReadByte();
+                }
                 var get = (HttpWebResponse)Send(url, "GET");
-                Assert.Equal("*", get.Headers["Access-Control-Allow-Origin"]);
+                Assert.Equal("https://" + gateway.Server, get.Headers["Access-Control-Allow-Origin"]);
                 Assert.Equal("application/json", get.ContentType);
             }
         }
 
-        private static WebResponse Send(string url, string method)
+        private static WebResponse Send(string url, string method, string origin = null)
         {
             var request = WebRequest.CreateHttp(url);
             request.Method = method;
+            if (origin != null)
+            {
+                request.Headers["Origin"] = origin;
+            }
             if (method == "PUT")
             {
                 request.ContentLength = 0;
@@ -146,16 +157,28 @@ namespace SeltaVan.Tests
         }
 
         [Fact]
-        public void DisconnectFromTheBrowser()
+        public void ConnectAndDisconnectFromTheGatewaysPageOnly()
         {
             using (var gateway = Gateway.NoAgents())
             using (var session = new Session(gateway))
             {
                 session.WaitForStatus(s => (string)s["epcState"] == "epc_completed");
-                string request = Util.Base64Encode(JsonConvert.SerializeObject(new Options { Action = Action.Disconnect, TeamId = session.TeamId }));
-                var response = (HttpWebResponse)Send($"http://127.0.0.1:{session.SemPort}/{request}", "GET");
+                string page = "https://" + gateway.Server;
+                string disconnect = Util.Base64Encode(JsonConvert.SerializeObject(new Options { Action = Action.Disconnect, TeamId = session.TeamId }));
+                // another site's page, or a request that names no page, is refused
+                foreach (var origin in new[] { "https://example.com", null })
+                {
+                    Assert.Equal(HttpStatusCode.Forbidden, ((HttpWebResponse)Send($"http://127.0.0.1:{session.SemPort}/{disconnect}", "GET", origin)).StatusCode);
+                }
+                // Connect starts the session again, with a status server on a new port
+                string connect = Util.Base64Encode(JsonConvert.SerializeObject(new Options { Action = Action.Connect, TeamId = session.TeamId }));
+                Assert.Equal(HttpStatusCode.NoContent, ((HttpWebResponse)Send($"http://127.0.0.1:{session.SemPort}/{connect}", "GET", page)).StatusCode);
+                string port = null;
+                Programs.WaitUntil(() => (port = Regex.Matches(session.Log, @"WebAgent listening on port \[(\d+)\]").Cast<Match>().Last().Groups[1].Value) != session.SemPort, 30, "the new session");
+                Programs.WaitUntil(() => (string)Programs.AgentStatus(port)["epcState"] == "epc_completed", 60, "the new session's status");
+                var response = (HttpWebResponse)Send($"http://127.0.0.1:{port}/{disconnect}", "GET", page);
                 Assert.Equal(HttpStatusCode.NoContent, response.StatusCode);
-                session.WaitForStatus(s => (string)s["epcState"] == "epc_logoff", 30);
+                Programs.WaitUntil(() => (string)Programs.AgentStatus(port)["epcState"] == "epc_logoff", 30, "the disconnect");
             }
         }
 

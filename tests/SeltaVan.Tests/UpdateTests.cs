@@ -185,7 +185,11 @@ namespace SeltaVan.Tests
                     Assert.Contains(HostProcesses(folder).Values, c => c.Contains("/CacheCleaner.exe"));
                     Assert.True(File.Exists(Path.Combine(cache, "sub", "page.html")));
                     string disconnect = Util.Base64Encode(JsonConvert.SerializeObject(new Options { Action = Action.Disconnect, TeamId = team }));
-                    using (var client = new WebClient()) client.DownloadString($"http://127.0.0.1:{semPort}/{disconnect}");
+                    using (var client = new WebClient())
+                    {
+                        client.Headers["Origin"] = "https://" + gateway.Server;
+                        client.DownloadString($"http://127.0.0.1:{semPort}/{disconnect}");
+                    }
                     // the session's end stops the cleaner, and what cc.ini names is cleaned
                     Programs.WaitUntil(() => Directory.Exists(cache) && !Directory.EnumerateFileSystemEntries(cache).Any(), 30, "the cleaning");
                     Assert.DoesNotContain(HostProcesses(folder).Values, c => c.Contains("/CacheCleaner.exe"));
