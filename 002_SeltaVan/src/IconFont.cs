@@ -58,9 +58,9 @@ namespace SeltaVan
             // rendering find it. The private collection on its own covers GDI+ only.
             NativeMethods.AddFontMemResourceEx(fontptr, (uint)fonts.Length, IntPtr.Zero, ref dummy);
             pfc = new PrivateFontCollection();
+            // Not freed: the private collection reads the font from this memory for as long as it
+            // is used, and the fonts below are used for the life of the process.
             pfc.AddMemoryFont(fontptr, fontLength);
-            // Freed right after loading, because both font calls keep their own copy of the data.
-            Marshal.FreeCoTaskMem(fontptr);
 
             // The resource holds a single family, so Families[0] is it.
             PritaVioIconFont20 = new Font(pfc.Families[0], 20.0f, FontStyle.Regular);
