@@ -900,12 +900,16 @@ namespace SeltaVan
         }
 
         /// <summary>
-        /// async void for the Timer callback. Exceptions thrown from DoInterrogation are not caught
-        /// here.
+        /// async void for the Timer callback. Exceptions are caught here so they do not end the
+        /// process.
         /// </summary>
         public async void EpcUpdateTimerCallback(object state) {
             logger.LogInfo(TAG, "Running Recurring Interrogation ...");
-            await DoInterrogation(true, (Interrogation)state);
+            try
+            {
+                await DoInterrogation(true, (Interrogation)state);
+            }
+            catch (Exception e) { logger.LogError(TAG, e.Message); }
         }
 
         private async Task ShowPDADialog(string dataPrivacyWarning, bool showBalloonTip)
@@ -1136,7 +1140,7 @@ namespace SeltaVan
             }
             if (onDemandTunnel != null)
             {
-                EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset, "SeltaVan.Status");
+                using EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset, "SeltaVan.Status");
                 onDemandTunnel.RequestStats();
                 // Blocks the caller up to 5 seconds for the tunnel's status reply, signalled
                 // through the named event in NotifyOnMessage.
