@@ -42,9 +42,10 @@ namespace SeltaVan
       var ts = TimeSpan.FromSeconds(timeInSeconds);
       var sb = new StringBuilder();
 
-      if (ts.Hours > 0)
+      // Whole days are counted as hours.
+      if (ts.TotalHours >= 1)
       {
-        sb.Append(string.Format(ts.Hours > 1 ? Strings.hours : Strings.hour, ts.Hours));
+        sb.Append(string.Format(ts.TotalHours >= 2 ? Strings.hours : Strings.hour, (int)ts.TotalHours));
         sb.Append(" ");
       }
       if (ts.Minutes > 0)
@@ -93,7 +94,8 @@ namespace SeltaVan
         Content = content
       };
 
-      var response = new HttpResponseMessage();
+      // A request that times out or is cancelled answers 408, so the calling method sees it failed.
+      var response = new HttpResponseMessage(System.Net.HttpStatusCode.RequestTimeout);
       try
       {
         response = await client.SendAsync(request);
@@ -160,7 +162,7 @@ namespace SeltaVan
       var pages = new List<string>();
       foreach (var line in lines)
       {
-        if (buf.Length + line.Length >= maxLength)
+        if (buf.Length > 0 && buf.Length + line.Length >= maxLength)
         {
           pages.Add(buf.ToString());
           buf.Clear();
@@ -187,15 +189,15 @@ namespace SeltaVan
     /// </summary>
     public static string GetNetbiosName(this Domain domain)
     {
-      var rootDse = new DirectoryEntry("LDAP://RootDSE");
-      var configNc = new DirectoryEntry("LDAP://cn=Partitions," + rootDse.Properties["configurationNamingContext"].Value);
+      using var rootDse = new DirectoryEntry("LDAP://RootDSE");
+      using var configNc = new DirectoryEntry("LDAP://cn=Partitions," + rootDse.Properties["configurationNamingContext"].Value);
 
-      var domainDn = domain.GetDirectoryEntry();
-      var search = new DirectorySearcher(configNc);
+      using var domainDn = domain.GetDirectoryEntry();
+      using var search = new DirectorySearcher(configNc);
       search.Filter = "(&(objectCategory=crossRef)(ncName=" + domainDn.Path.Replace("LDAP://", string.Empty).Replace(domain.Name + "/", string.Empty) + "))";
       search.SearchScope = SearchScope.Subtree;
       search.PropertiesToLoad.Add("nETBIOSName");
-      var searchResultCollection = search.FindAll();
+      using var searchResultCollection = search.FindAll();
 
       if (searchResultCollection.Count == 0)
         return null;

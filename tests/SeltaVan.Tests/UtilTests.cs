@@ -22,5 +22,11 @@ namespace SeltaVan.Tests
             Assert.True(Util.IsLike("c:\\prog*", "Path C:\\Program Files"));
             Assert.False(Util.IsLike("a.c", "abc"));
         }
+
+        [Fact]
+        public void PlainTextTimeCountsWholeDaysAsHours()
+        {
+            Assert.Equal("25 hours 1 minute", GUIUtil.GetPlainTextTime(25 * 3600 + 60));
+        }
     }
 }
