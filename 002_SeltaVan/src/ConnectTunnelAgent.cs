@@ -97,7 +97,7 @@ namespace  SeltaVan
                 Mode = "Console",
                 Action = "Update",
             };
-            var waitHandle = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\SeltaVan.Update");
+            using var waitHandle = new EventWaitHandle(false, EventResetMode.ManualReset, @"Global\SeltaVan.Update");
             Task.Run(() =>
             {
                 Process.Start(
@@ -128,7 +128,7 @@ namespace  SeltaVan
                         setupArgs += $@" DeviceVpn=1";
                 }
 
-                var process = new Process
+                using var process = new Process
                 {
                     StartInfo =
                     {

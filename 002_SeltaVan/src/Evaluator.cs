@@ -510,7 +510,7 @@ namespace SeltaVan
                 bool found = false;
                 if (baseKey != null)
                 {
-                    RegistryKey key = baseKey.OpenSubKey(keyName);
+                    using RegistryKey key = baseKey.OpenSubKey(keyName);
                     if (key != null)
                     {
                         // With no value name and no data given, the check passes if the key
@@ -551,12 +551,12 @@ namespace SeltaVan
                                                 // anything else as decimal. Non-numeric data throws,
                                                 // and the literal fails.
                                                 int intData = data.StartsWith("0x") ? Convert.ToInt32(data, 16) : Convert.ToInt32(data);
-                                                cmpRes = regIntDataValue - intData;
+                                                cmpRes = (long)regIntDataValue - intData;
                                                 break;
                                             case RegistryValueKind.QWord:
                                                 long regLongDataValue = (long)key.GetValue(name);
                                                 long longData = data.StartsWith("0x") ? Convert.ToInt64(data, 16) : Convert.ToInt64(data);
-                                                cmpRes = regLongDataValue - longData;
+                                                cmpRes = regLongDataValue.CompareTo(longData);
                                                 break;
                                             case RegistryValueKind.String:
                                             case RegistryValueKind.ExpandString:

@@ -27,7 +27,8 @@ namespace SeltaVan
         public void Update()
         {
             // The archive path is the logFile field, opened in update mode so an existing archive
-            // keeps its entries; a new or empty file becomes an empty archive.
+            // keeps its entries, each file's entry replacing the one of its name; a new or empty
+            // file becomes an empty archive.
             using (FileStream logStream = new FileStream(logFile, FileMode.OpenOrCreate))
             using (ZipArchive logArchive = new ZipArchive(logStream, ZipArchiveMode.Update))
             {
@@ -38,6 +39,7 @@ namespace SeltaVan
                     try
                     {
                         string fileName = Path.GetFileName(logFile);
+                        logArchive.GetEntry(fileName)?.Delete();
 
                         // Is the file the app log?
                         if (fileName.Equals(LoggerConstants.APP_LOG_FILE_NAME))

@@ -17,7 +17,7 @@ namespace SeltaVan
             Logger.Instance.LogInfo("ProxyRoutines", "SetProxy("+ autoConfigURL +") ...");
             // OpenSubKey returns null if the key is missing, and the calls below do not check for
             // that.
-            RegistryKey internetSettingsRegistryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings",true);
+            using RegistryKey internetSettingsRegistryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings",true);
             // The user's own settings are saved only on the first switch, so calling this twice
             // does not overwrite them with the values this method wrote.
             if (!Settings.Default.ResetProxy)
@@ -46,7 +46,7 @@ namespace SeltaVan
                 // cannot apply the saved values again.
                 Settings.Default.ResetProxy = false;
                 Settings.Default.Save();
-                RegistryKey internetSettingsRegistryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
+                using RegistryKey internetSettingsRegistryKey = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Internet Settings", true);
                 internetSettingsRegistryKey.SetValue("AutoConfigURL", Settings.Default.AutoConfigURL);
                 internetSettingsRegistryKey.SetValue("ProxyEnable", Settings.Default.ProxyEnable);
                 NativeMethods.InternetSetOption(IntPtr.Zero, InternetOption.INTERNET_OPTION_SETTINGS_CHANGED, IntPtr.Zero, 0);

@@ -68,7 +68,7 @@ namespace SeltaVan
                 logger.LogDebug(TAG, "Installing update...");
                 string tempDir = Path.GetTempPath();
                 string logFilename = Path.GetFileNameWithoutExtension(setupFile) + ".log";
-                Process p = new Process();
+                using Process p = new Process();
 
                 var updaterTool = new FileInfo(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IxvoTro.exe"));
                 if (updaterTool.Exists)

@@ -46,9 +46,8 @@ namespace SeltaVan.Model
 
                     AdvancedEpcAgent advancedEpcAgent = new AdvancedEpcAgent();
                     string version = advancedEpcAgent.GetCurrentVersion();
-                    if (!string.IsNullOrWhiteSpace(version))
+                    if (Version.TryParse(version, out Version v1))
                     {
-                        Version v1 = new Version(version);
                         Version v2 = new Version(V4Version);
                         initedV4 = v1 >= v2;
                     }
