@@ -24,6 +24,6 @@ if [ -z "${DISPLAY:-}" ]; then
   # One virtual display for all the programs, so that a program started by another (after an
   # update, say) still has it.
   export DISPLAY=:42
-  [ -e /tmp/.X11-unix/X42 ] || { nohup Xvfb :42 -screen 0 1280x1024x24 >/dev/null 2>&1 & sleep 1; }
+  [ -e /tmp/.X11-unix/X42 ] || { nohup Xvfb :42 -screen 0 1280x1024x24 -noreset >/dev/null 2>&1 & sleep 1; }
 fi
 exec stubs/host/run.sh "$@"

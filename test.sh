@@ -3,4 +3,5 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 ./build.sh
-xvfb-run -a dotnet test tests/SeltaVan.Tests --no-build -nologo
+# -noreset: a server that resets when its last client leaves refuses a client that connects meanwhile.
+xvfb-run -a -s "-screen 0 1280x1024x24 -noreset" dotnet test tests/SeltaVan.Tests --no-build -nologo
