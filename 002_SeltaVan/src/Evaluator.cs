@@ -122,11 +122,7 @@ namespace SeltaVan
         private Interrogation_Info NotSupported(Interrogation_Literal literal)
         {
             EpcLogDebug($"NotSupported {literal}");
-            var interrogationInfo = new Interrogation_Info()
-            {
-                result = false
-            };
-            return interrogationInfo;
+            return new Interrogation_Info() { result = false };
         }
 
         /// <summary>
@@ -410,11 +406,7 @@ namespace SeltaVan
                 }
 
                 EpcLogDebug($"found[{found}]");
-                var interrogationInfo = new Interrogation_Info()
-                {
-                    result = found
-                };
-                return interrogationInfo;
+                return new Interrogation_Info() { result = found };
             }
         }
 
@@ -430,11 +422,7 @@ namespace SeltaVan
                 bool found = Directory.Exists(dirPath);
 
                 EpcLogDebug($"found[{found}]");
-                var interrogationInfo = new Interrogation_Info()
-                {
-                    result = found
-                };
-                return interrogationInfo;
+                return new Interrogation_Info() { result = found };
             }
         }
 
@@ -460,12 +448,12 @@ namespace SeltaVan
                 // default (unnamed) value or empty data could not be written as a field.
                 if (value.Equals("\"\"") || value.Equals("''"))
                 {
-                    value = System.String.Empty;
+                    value = string.Empty;
                 }
 
                 if (data.Equals("\"\"") || data.Equals("''"))
                 {
-                    data = System.String.Empty;
+                    data = string.Empty;
                 }
 
                 RegistryKey baseKey = null;
@@ -626,11 +614,7 @@ namespace SeltaVan
                 }
 
                 EpcLogDebug($"found[{found}]");
-                var interrogationInfo = new Interrogation_Info()
-                {
-                    result = found
-                };
-                return interrogationInfo;
+                return new Interrogation_Info() { result = found };
             }
         }
 
@@ -728,11 +712,7 @@ namespace SeltaVan
                 }
 
                 EpcLogDebug($"found[{found}]");
-                var interrogationInfo = new Interrogation_Info()
-                {
-                    result = found
-                };
-                return interrogationInfo;
+                return new Interrogation_Info() { result = found };
             }
         }
 
@@ -754,11 +734,7 @@ namespace SeltaVan
 
 
                 EpcLogDebug($"found[{found}]");
-                var interrogationInfo = new Interrogation_Info()
-                {
-                    result = found
-                };
-                return interrogationInfo;
+                return new Interrogation_Info() { result = found };
             }
         }
 
@@ -821,11 +797,7 @@ namespace SeltaVan
                 }
 
                 EpcLogDebug($"found[{found}]");
-                var interrogationInfo = new Interrogation_Info()
-                {
-                    result = found
-                };
-                return interrogationInfo;
+                return new Interrogation_Info() { result = found };
             }
         }
 
@@ -847,12 +819,12 @@ namespace SeltaVan
 
                 // Decode base64 encoded certificate issuer and locate client certificate
                 X500DistinguishedName x500DistinguishedName = new X500DistinguishedName(Convert.FromBase64String(issuer));
-                var cert = FindCertificate(System.Security.Cryptography.X509Certificates.StoreLocation.LocalMachine, x500DistinguishedName, bool.Parse(hasPvtKey));
+                var cert = FindCertificate(StoreLocation.LocalMachine, x500DistinguishedName, bool.Parse(hasPvtKey));
                 // The current-user store is searched only if the machine store has no match and
                 // the second flag is false.
                 if ((cert == null) && (!bool.Parse(pvtExport)))
                 {
-                    cert = FindCertificate(System.Security.Cryptography.X509Certificates.StoreLocation.CurrentUser, x500DistinguishedName, bool.Parse(hasPvtKey));
+                    cert = FindCertificate(StoreLocation.CurrentUser, x500DistinguishedName, bool.Parse(hasPvtKey));
                 }
 
                 var found = (cert != null);
@@ -887,12 +859,12 @@ namespace SeltaVan
         /// Returns the first certificate from the issuer that is not self-signed and, if required,
         /// has a private key. Returns null if there is none.
         /// </summary>
-        private System.Security.Cryptography.X509Certificates.X509Certificate2 FindCertificate(System.Security.Cryptography.X509Certificates.StoreLocation storeLocation, System.Security.Cryptography.X509Certificates.X500DistinguishedName issuer, bool needPrivateKey)
+        private X509Certificate2 FindCertificate(StoreLocation storeLocation, X500DistinguishedName issuer, bool needPrivateKey)
         {
             EpcLogDebug($"Searching for client certificate in {storeLocation} store ...");
 
             // Attempt to locate the client certificate using the specified issuer
-            System.Security.Cryptography.X509Certificates.X509Certificate2 clientCertificate = null;
+            X509Certificate2 clientCertificate = null;
             var certByIssuer = AvVpnServiceManager.Instance.FindCertificates(storeLocation, issuer);
 
             foreach (var cert in certByIssuer)
@@ -900,30 +872,30 @@ namespace SeltaVan
                 // Show warnings for client certificates that may not fulfill any of the basic requirements
                 if (needPrivateKey && !cert.HasPrivateKey)
                 {
-                    logger.LogWarn(TAG, $"No private key, skipping client certificate [{System.Environment.NewLine}{cert}]");
+                    logger.LogWarn(TAG, $"No private key, skipping client certificate [{Environment.NewLine}{cert}]");
                     continue;
                 }
                 if (Util.IsSelfSigned(cert))
                 {
-                    logger.LogWarn(TAG, $"Self-signed, skipping client certificate [{System.Environment.NewLine}{cert}]");
+                    logger.LogWarn(TAG, $"Self-signed, skipping client certificate [{Environment.NewLine}{cert}]");
                     continue;
                 }
-                EpcLogDebug($"Selected client certificate [{System.Environment.NewLine}{cert}]");
+                EpcLogDebug($"Selected client certificate [{Environment.NewLine}{cert}]");
                 clientCertificate = cert;
                 break;
             }
             return clientCertificate;
         }
 
-        private System.Security.Cryptography.X509Certificates.X509Chain GetCertChain(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate)
+        private X509Chain GetCertChain(X509Certificate2 certificate)
         {
             // Revocation is not checked, so the chain can be built offline. Build's result is
             // ignored, because only the chain elements are used.
-            var buildChain = new System.Security.Cryptography.X509Certificates.X509Chain
+            var buildChain = new X509Chain
             {
                 ChainPolicy =
                 {
-                    RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck
+                    RevocationMode = X509RevocationMode.NoCheck
                 }
             };
 
@@ -936,7 +908,7 @@ namespace SeltaVan
         /// Returns null when there is no private key, or when the key is not an RSA CSP key, or
         /// when signing fails.
         /// </summary>
-        private byte[] SignChallenge(System.Security.Cryptography.X509Certificates.X509Certificate2 certificate, byte[] challenge)
+        private byte[] SignChallenge(X509Certificate2 certificate, byte[] challenge)
         {
             try
             {
@@ -987,11 +959,7 @@ namespace SeltaVan
                 // checked.
                 bool found = (Util.GetSerialNumber() != null);
                 EpcLogDebug($"found[{found}]");
-                var interrogationInfo = new Interrogation_Info()
-                {
-                    result = found
-                };
-                return interrogationInfo;
+                return new Interrogation_Info() { result = found };
             }
         }
         #endregion

@@ -493,8 +493,7 @@ namespace SeltaVan
 
         public static bool IsBiometricSupported()
         {
-            bool isBiometricSupported = false;
-            return isBiometricSupported;
+            return false;
         }
 
         public static string Base64Encode(string plainText)
@@ -520,7 +519,7 @@ namespace SeltaVan
             SHA256Managed sha256 = new SHA256Managed();
             // Hashes the UTF-16 bytes of the key and returns 64 uppercase hex characters without
             // dashes.
-            byte[] hash = sha256.ComputeHash(System.Text.Encoding.Unicode.GetBytes(key));
+            byte[] hash = sha256.ComputeHash(Encoding.Unicode.GetBytes(key));
             return BitConverter.ToString(hash).Replace("-", String.Empty);
         }
 
@@ -548,7 +547,7 @@ namespace SeltaVan
                 }
 
                 SHA256Managed sha256 = new SHA256Managed();
-                byte[] entropy = sha256.ComputeHash(System.Text.Encoding.Unicode.GetBytes(deviceId));
+                byte[] entropy = sha256.ComputeHash(Encoding.Unicode.GetBytes(deviceId));
                 return Convert.ToBase64String(ProtectedData.Protect(data, entropy, DataProtectionScope.CurrentUser));
             }
             catch (Exception e)
@@ -579,7 +578,7 @@ namespace SeltaVan
                 }
 
                 SHA256Managed sha256 = new SHA256Managed();
-                byte[] entropy = sha256.ComputeHash(System.Text.Encoding.Unicode.GetBytes(deviceId));
+                byte[] entropy = sha256.ComputeHash(Encoding.Unicode.GetBytes(deviceId));
                 byte[] decodedData = ProtectedData.Unprotect(data, entropy, DataProtectionScope.CurrentUser);
                 return Encoding.Unicode.GetString(decodedData);
             }
@@ -746,13 +745,13 @@ namespace SeltaVan
         /// </summary>
         public static void AddFileSecurity(string fileName, string account, FileSystemRights rights, AccessControlType controlType)
         {
-            FileSecurity dSecurity = System.IO.File.GetAccessControl(fileName);
+            FileSecurity dSecurity = File.GetAccessControl(fileName);
 
             // Add the FileSystemAccessRule to the security settings. 
             dSecurity.AddAccessRule(new FileSystemAccessRule(account, rights, controlType));
 
             // Set the new access settings.
-            System.IO.File.SetAccessControl(fileName, dSecurity);
+            File.SetAccessControl(fileName, dSecurity);
         }
     }
 }
