@@ -7,6 +7,7 @@ using System.Diagnostics;
 using System.DirectoryServices.ActiveDirectory;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -666,21 +667,21 @@ namespace SeltaVan
         /// by that CA, skipping self-signed ones, and recurses under each one's subject. Results
         /// may contain duplicates.
         /// </summary>
-        public System.Security.Cryptography.X509Certificates.X509Certificate2Collection FindCertificates(System.Security.Cryptography.X509Certificates.StoreLocation storeLocation, System.Security.Cryptography.X509Certificates.X500DistinguishedName issuer)
+        public X509Certificate2Collection FindCertificates(StoreLocation storeLocation, X500DistinguishedName issuer)
         {
-            System.Security.Cryptography.X509Certificates.X509Certificate2Collection certCollection = new System.Security.Cryptography.X509Certificates.X509Certificate2Collection();
-            System.Security.Cryptography.X509Certificates.X509Store store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.My, storeLocation);
-            store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.OpenExistingOnly);
+            X509Certificate2Collection certCollection = new X509Certificate2Collection();
+            X509Store store = new X509Store(StoreName.My, storeLocation);
+            store.Open(OpenFlags.OpenExistingOnly);
             // The true argument keeps only certificates that validate. Both filters must match.
-            System.Security.Cryptography.X509Certificates.X509Certificate2Collection certs = store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindByIssuerDistinguishedName, issuer.Name, true).Find(System.Security.Cryptography.X509Certificates.X509FindType.FindByApplicationPolicy, "1.3.6.1.5.5.7.3.2", true);
+            X509Certificate2Collection certs = store.Certificates.Find(X509FindType.FindByIssuerDistinguishedName, issuer.Name, true).Find(X509FindType.FindByApplicationPolicy, "1.3.6.1.5.5.7.3.2", true);
             certCollection.AddRange(certs);
             store.Close();
             logger.LogDebug(TAG, string.Format("Found {0} certificates issued by CA [{1}]", certs.Count, issuer.Name));
-            store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.CertificateAuthority, storeLocation);
-            store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.OpenExistingOnly);
-            certs = store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindByIssuerDistinguishedName, issuer.Name, true);
+            store = new X509Store(StoreName.CertificateAuthority, storeLocation);
+            store.Open(OpenFlags.OpenExistingOnly);
+            certs = store.Certificates.Find(X509FindType.FindByIssuerDistinguishedName, issuer.Name, true);
             store.Close();
-            foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 cert in certs)
+            foreach (X509Certificate2 cert in certs)
             {
                 if (!Util.IsSelfSigned(cert))
                 {
@@ -688,11 +689,11 @@ namespace SeltaVan
                     certCollection.AddRange(FindCertificates(storeLocation, cert.SubjectName));
                 }
             }
-            store = new System.Security.Cryptography.X509Certificates.X509Store(System.Security.Cryptography.X509Certificates.StoreName.Root, storeLocation);
-            store.Open(System.Security.Cryptography.X509Certificates.OpenFlags.OpenExistingOnly);
-            certs = store.Certificates.Find(System.Security.Cryptography.X509Certificates.X509FindType.FindByIssuerDistinguishedName, issuer.Name, true);
+            store = new X509Store(StoreName.Root, storeLocation);
+            store.Open(OpenFlags.OpenExistingOnly);
+            certs = store.Certificates.Find(X509FindType.FindByIssuerDistinguishedName, issuer.Name, true);
             store.Close();
-            foreach (System.Security.Cryptography.X509Certificates.X509Certificate2 cert in certs)
+            foreach (X509Certificate2 cert in certs)
             {
                 if (!Util.IsSelfSigned(cert))
                 {
@@ -917,7 +918,6 @@ namespace SeltaVan
             DialogResult result;
             using (DeviceAuthorizationForm form = new DeviceAuthorizationForm(dataPrivacyWarning, showBalloonTip))
             {
-                result = DialogResult.None;
                 // The dialog is modal and owned by the browser window when one was set. Reporting
                 // the choice then runs on the thread pool.
                 result = form.ShowDialog(window);
