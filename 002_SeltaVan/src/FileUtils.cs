@@ -13,10 +13,9 @@ namespace SeltaVan
         {
             // The first call, with a size of 0 and no buffer, only asks how large the hash is.
             uint hashSize = 0;
-            IntPtr hProv = IntPtr.Zero;
 
             // determine hash size
-            bool result = NativeMethods.CryptCATAdminCalcHashFromFileHandle(fileHandle, ref hashSize, hProv, 0);
+            bool result = NativeMethods.CryptCATAdminCalcHashFromFileHandle(fileHandle, ref hashSize, IntPtr.Zero, 0);
             int lastWin32Error = Marshal.GetLastWin32Error();
             // 203 is the error the size query is expected to raise. Any other error means the file
             // could not be hashed.

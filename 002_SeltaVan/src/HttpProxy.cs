@@ -18,7 +18,7 @@ namespace SeltaVan
     private readonly Logger logger = Logger.Instance;
 
     private Context context;
-    private System.Net.HttpListener httpListener;
+    private HttpListener httpListener;
     private CancellationTokenSource vpnProxyTask;
     private bool keepListening = true;
     private string gatewayOrigin;
@@ -33,7 +33,7 @@ namespace SeltaVan
       // Only the pages of the gateway that the session logs on to may send commands and read the status.
       gatewayOrigin = new Uri($"https://{context.AppState.Options.Server}").GetLeftPart(UriPartial.Authority);
 
-      httpListener = new System.Net.HttpListener();
+      httpListener = new HttpListener();
       // Add the prefixes.
       httpListener.Prefixes.Add(prefix);
       // Start the listener
@@ -119,14 +119,14 @@ namespace SeltaVan
           {
             // send message...
             var fromGateway = gatewayOrigin.Equals(request.Headers["Origin"], StringComparison.OrdinalIgnoreCase);
-            var hash = Util.GetHash(string.Format("{0}-{1}",
+            var appId = Util.GetHash(string.Format("{0}-{1}",
               WindowsIdentity.GetCurrent().User.AccountDomainSid, options.TeamId));
             switch (options.Action)
             {
               case Action.Connect when fromGateway:
               case Action.Disconnect when fromGateway:
                 // send the post message...
-                AppService.PostMessage(hash, Util.Base64Encode(Newtonsoft.Json.JsonConvert.SerializeObject(options)));
+                AppService.PostMessage(appId, Util.Base64Encode(Newtonsoft.Json.JsonConvert.SerializeObject(options)));
 
                 // return a success response and close connection
                 SendErrorResponse(response, HttpStatusCode.NoContent, "Request accepted");
@@ -142,10 +142,10 @@ namespace SeltaVan
             AvVpnServiceManager.Instance.RequestStats();
 
             //Write the response info
-            var buffer = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(context.AppState.AgentStatus));
+            var buffer = Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(context.AppState.AgentStatus));
             response.AppendHeader("Access-Control-Allow-Origin", gatewayOrigin);
             response.ContentType = "application/json";
-            response.ContentLength64 = (long)buffer.Length;
+            response.ContentLength64 = buffer.Length;
             response.StatusCode = (int)HttpStatusCode.OK;
 
             //Write http response
@@ -153,7 +153,7 @@ namespace SeltaVan
             response.OutputStream.Close();
           }
         }
-        catch (System.Exception e)
+        catch (Exception e)
         {
           logger.LogError(TAG, e);
         }

@@ -49,14 +49,14 @@ namespace SeltaVan
 
         static IconFont()
         {
-            byte[] fonts = SeltaVan.Properties.Resources.PritaVioIconFont;
-            int fontLength = SeltaVan.Properties.Resources.PritaVioIconFont.Length;
+            byte[] fonts = Properties.Resources.PritaVioIconFont;
+            int fontLength = fonts.Length;
             IntPtr fontptr = Marshal.AllocCoTaskMem(fontLength);
             Marshal.Copy(fonts, 0, fontptr, fontLength);
             uint dummy = 0;
             // Registering the font with GDI as well lets controls that draw through GDI text
             // rendering find it. The private collection on its own covers GDI+ only.
-            NativeMethods.AddFontMemResourceEx(fontptr, (uint)fonts.Length, IntPtr.Zero, ref dummy);
+            NativeMethods.AddFontMemResourceEx(fontptr, (uint)fontLength, IntPtr.Zero, ref dummy);
             pfc = new PrivateFontCollection();
             // Not freed: the private collection reads the font from this memory for as long as it
             // is used, and the fonts below are used for the life of the process.

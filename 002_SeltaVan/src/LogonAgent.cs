@@ -321,7 +321,7 @@ namespace SeltaVan
                             string realm = response.StatusDescription;
                             string authType = response.Headers[HttpResponseHeader.ProxyAuthenticate];
                             string message = string.Format(Strings.proxyMessage, response.ResponseUri, authType);
-                            using (Form form = new AuthForm(realm, message))
+                            using (AuthForm form = new AuthForm(realm, message))
                             {
                                 if (owner == null)
                                 {
@@ -339,7 +339,7 @@ namespace SeltaVan
                                 // again to use them, because nothing is retried here.
                                 if (result == DialogResult.OK)
                                 {
-                                    ProxyUtil.SaveCredentials(credentialCache, appProxy, (form as AuthForm).Username, (form as AuthForm).Password, (form as AuthForm).RememberCreds);
+                                    ProxyUtil.SaveCredentials(credentialCache, appProxy, form.Username, form.Password, form.RememberCreds);
                                 }
                                 else
                                 {
@@ -815,7 +815,7 @@ namespace SeltaVan
                 if (response.IsSuccessStatusCode)
                 {
                     tunnelConnections = await response.Content.ReadAsAsync<List<TunnelConnection>>();
-                    logger.LogDebug(TAG, tunnelConnections == null ? "" : string.Join(", ", tunnelConnections)); ;
+                    logger.LogDebug(TAG, tunnelConnections == null ? "" : string.Join(", ", tunnelConnections));
                 }
                 else
                 {
@@ -936,7 +936,7 @@ namespace SeltaVan
                 if (response.IsSuccessStatusCode)
                 {
                     portMappings = await response.Content.ReadAsAsync<List<PortMapping>>();
-                    logger.LogDebug(TAG, portMappings == null ? "" : string.Join(", ", portMappings)); ;
+                    logger.LogDebug(TAG, portMappings == null ? "" : string.Join(", ", portMappings));
                 }
                 else
                 {
