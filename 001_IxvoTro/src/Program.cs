@@ -61,12 +61,12 @@ namespace IxvoTro
 
 				var setup_folder = Path.GetTempPath(); // just, any folder
 				var setup_filename = Path.GetFileNameWithoutExtension(setup_path);
-				var setup_logaffix = setup_filename + ".log";
+				var setup_logfile = setup_filename + ".log";
 				var process = new Process {
 					StartInfo = {
 						FileName = setup_path,                   				// Setup file
 						WorkingDirectory = setup_folder, 						// Just, any folder
-						Arguments = "/passive -l " + setup_logaffix, 		// Do-not-prompt-me and save installer log
+						Arguments = "/passive -l " + setup_logfile, 		// Do-not-prompt-me and save installer log
 						UseShellExecute = true
 					}
 				}; 
@@ -74,7 +74,7 @@ namespace IxvoTro
 				process.WaitForExit();
 
 				// Reaching here only means the installer exited; its exit code is not read.
-				logger.WriteLine("Update succeeded, check " + Path.Combine(setup_folder, setup_logaffix) + " for any update related issues.");
+				logger.WriteLine("Update succeeded, check " + Path.Combine(setup_folder, setup_logfile) + " for any update related issues.");
 			}
 			catch (Exception ex)
 			{

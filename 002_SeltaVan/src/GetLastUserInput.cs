@@ -19,13 +19,13 @@ namespace SeltaVan
         // method #3 (see top)
         public static uint GetIdleTime()
         {
-            LASTINPUTINFO lastInPut = new LASTINPUTINFO();
+            LASTINPUTINFO lastInput = new LASTINPUTINFO();
             // cbSize must be set before the call, or GetLastInputInfo fails and dwTime stays 0.
-            lastInPut.cbSize = (uint)Marshal.SizeOf(lastInPut);
-            NativeMethods.GetLastInputInfo(ref lastInPut);
+            lastInput.cbSize = (uint)Marshal.SizeOf(lastInput);
+            NativeMethods.GetLastInputInfo(ref lastInput);
             // The uint subtraction wraps, so the result stays right across the 49.7-day TickCount
             // rollover. For example, a now of 5000 and a last input of 2000 gives 3 seconds.
-            return ((uint)Environment.TickCount - lastInPut.dwTime) / 1000;
+            return ((uint)Environment.TickCount - lastInput.dwTime) / 1000;
         }
     }
 }

@@ -32,13 +32,11 @@ namespace SeltaVan
             using (FileStream logStream = new FileStream(logFile, FileMode.OpenOrCreate))
             using (ZipArchive logArchive = new ZipArchive(logStream, ZipArchiveMode.Update))
             {
-                // This loop variable hides the logFile field, so inside the loop logFile is each
-                // file in the directory, not the archive.
-                foreach (string logFile in Directory.GetFiles(logDirectory))
+                foreach (string filePath in Directory.GetFiles(logDirectory))
                 {
                     try
                     {
-                        string fileName = Path.GetFileName(logFile);
+                        string fileName = Path.GetFileName(filePath);
                         logArchive.GetEntry(fileName)?.Delete();
 
                         // Is the file the app log?
@@ -48,7 +46,7 @@ namespace SeltaVan
                             ZipArchiveEntry entry = logArchive.CreateEntry(fileName);
 
                             // FileShare.ReadWrite allows other processes to keep the file open
-                            using (FileStream existingFileStream = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                            using (FileStream existingFileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
                             using (Stream destination = entry.Open())
                             {
                                 // The copy runs only while the app log is open by the logger too,
@@ -60,7 +58,7 @@ namespace SeltaVan
 
                         // Fall through to default which should work for any file that's not
                         // already in use.
-                        logArchive.CreateEntryFromFile(logFile, fileName);
+                        logArchive.CreateEntryFromFile(filePath, fileName);
                     }
                     catch (Exception ex)
                     {
