@@ -13,7 +13,7 @@ using Xunit;
 namespace SeltaVan.Tests
 {
     /// <summary>
-    /// The dialogs that session jobs show (untrusted certificate, proxy sign-in, device authorization,
+    /// The dialogs that a session shows (untrusted certificate, proxy sign-in, device authorization,
     /// required update), answered as a user would with xdotool on the test's display, and where each
     /// answer takes the session.
     /// </summary>

@@ -1,5 +1,5 @@
 /* Stand-in for the Win32 DLLs the agent P/Invokes (kernel32, user32, gdi32, cryptui, shell32,
- * netapi32): the functions its jobs reach, with the signatures of NativeMethods.cs, doing the work
+ * netapi32): the functions the agent reaches, with the signatures of NativeMethods.cs, doing the work
  * on this machine (X server in $DISPLAY, the host launcher, the resolver). Strings are UTF-16 as on
  * Windows (wchar_t here is 4 bytes, so they are converted by hand). Also the X11 window lookup the
  * host uses for Process.MainWindowTitle/MainWindowHandle. Loads libX11/libXss with dlopen, so no
