@@ -15,8 +15,8 @@ if ! (exec 3<>/dev/tcp/127.0.0.1/8443) 2>/dev/null; then
 fi
 what=$1; shift
 case "$what" in
-  agent) set -- 002_SeltaVan/bin/Debug/net48/TelbetroWebAgent.exe "$@" ;;
-  ixvotro) set -- 002_SeltaVan/bin/Debug/net48/IxvoTro.exe "$@" ;;
+  agent) set -- SeltaVan/bin/Debug/net48/TelbetroWebAgent.exe "$@" ;;
+  ixvotro) set -- SeltaVan/bin/Debug/net48/IxvoTro.exe "$@" ;;
   open) set -- --open "$@" ;;
   *) echo "usage: $0 agent|ixvotro|open ..." >&2; exit 2 ;;
 esac

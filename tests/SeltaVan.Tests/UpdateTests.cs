@@ -22,7 +22,7 @@ namespace SeltaVan.Tests
         private const string OpswatProduct = "{743D18E2-1B67-4AA9-9E74-B392505A3565}";
         private static readonly string InstallFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", "PritaVio", "Secure Endpoint Manager");
         private static readonly string IxvoTroLog = Path.Combine(Path.GetDirectoryName(Programs.LogFile), "IxvoTro.log");
-        private static readonly string IxvoTroExe = Path.Combine(Programs.Root, "002_SeltaVan", "bin", "Debug", "net48", "IxvoTro.exe");
+        private static readonly string IxvoTroExe = Path.Combine(Programs.Root, "SeltaVan", "bin", "Debug", "net48", "IxvoTro.exe");
         private static readonly string SetupExe = Path.Combine(Programs.Root, "stubs", "SemSetup", "bin", "Debug", "net48", "SecureEndpointManager.exe");
 
         [Fact]
